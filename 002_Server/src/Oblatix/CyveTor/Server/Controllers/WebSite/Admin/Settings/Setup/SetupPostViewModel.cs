@@ -1,0 +1,28 @@
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup;
+
+/// <summary>
+/// Form fields posted to the setup endpoint. LogOnAs, UpdatePassword, LogOnAsFollowingMtAuth and
+/// ClientUsernameMtAuth are bound but never read by SetupController.
+/// </summary>
+public class SetupPostViewModel
+{
+    public string ServerUrl { get; set; }
+
+    public string DataFolderOption { get; set; }
+
+    public string DataFolder { get; set; }
+
+    public string LogOnAs { get; set; }
+
+    public string ClientUsername { get; set; }
+
+    public string ClientPassword { get; set; }
+
+    public bool UpdateClientPassword { get; set; }
+
+    public bool UpdatePassword { get; set; }
+
+    public bool LogOnAsFollowingMtAuth { get; set; }
+
+    public string ClientUsernameMtAuth { get; set; }
+}

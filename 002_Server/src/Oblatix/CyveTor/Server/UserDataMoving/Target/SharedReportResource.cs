@@ -1,0 +1,27 @@
+using Oblatix.CyveTor.Server.SharedReports;
+
+namespace Oblatix.CyveTor.Server.UserDataMoving.Target
+{
+    public class SharedReportResource
+    {
+        public int Id { get; set; }
+        public string Hash { get; set; }
+        public string Name { get; set; }
+        public string[] TagCombinations { get; set; }
+        public int BillableFilterType { get; set; }
+
+        public static SharedReportResource Create(SharedReport sharedReport)
+        {
+            // A null report throws here; TagCombinations refers to the same array as the source
+            // report.
+            return new SharedReportResource
+            {
+                Id = sharedReport.Id,
+                Hash = sharedReport.Hash,
+                Name = sharedReport.Name,
+                TagCombinations = sharedReport.TagCombinations,
+                BillableFilterType = sharedReport.BillableFilterType,
+            };
+        }
+    }
+}
