@@ -1,0 +1,57 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Authentication;
+using Oblatix.CyveTor.Server.Authentication;
+using Oblatix.CyveTor.Server.Data;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Server.Ui;
+using Oblatix.CyveTor.Server.Users;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Logging;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Multitenancy;
+using Oblatix.CyveTor.Shared.Teams;
+using Oblatix.CyveTor.Shared.Ui;
+using Oblatix.CyveTor.Shared.Users;
+
+var builder = WebApplication.CreateBuilder(args);
+var dataDirectory = builder.Configuration["CyveTor:DataDirectory"] ?? Path.Combine(builder.Environment.ContentRootPath, "App_Data");
+
+builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
+builder.Host.ConfigureContainer<ContainerBuilder>(container =>
+{
+    container.RegisterInstance(new JsonFileStore(dataDirectory));
+    container.Register(c => new GlobalAppSettings(c.Resolve<JsonFileStore>(), c.Resolve<IMultitenancySettings>(),
+        Path.Combine(builder.Environment.ContentRootPath, "DefaultSettings.json"))).SingleInstance();
+    container.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+    container.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+    container.RegisterType<TeamDatabase>().SingleInstance();
+    container.RegisterType<ServerRoleDatabase>().SingleInstance();
+    container.RegisterType<PasswordHasher>().SingleInstance();
+    container.RegisterType<AdministratorSetup>();
+    container.RegisterType<UserAccessor>().As<IUserAccessor>().As<IAuthorizationTokenAccessor>().InstancePerLifetimeScope();
+    container.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().SingleInstance();
+    container.RegisterType<RequestTypeCache>().SingleInstance();
+    container.RegisterType<Mediator>().As<IMediator>().InstancePerLifetimeScope();
+    container.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>)).InstancePerLifetimeScope();
+});
+
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddControllers(options => options.Filters.Add<ExceptionFilter>()).AddNewtonsoftJson();
+builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
+builder.Services.AddAuthorization();
+
+var app = builder.Build();
+ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("CyveTor");
+await app.Services.GetRequiredService<AdministratorSetup>().EnsureAdministratorAsync(CancellationToken.None);
+
+app.UseRouting();
+app.UseAuthentication();
+app.UseUi();
+app.UseAuthorization();
+app.MapControllers();
+app.Run();
+
+public partial class Program;
