@@ -25,9 +25,9 @@ internal class LicenseSettingsUpdater
     {
         // Only a paid key must have matching license terms. Other kinds are saved without that
         // check.
-        if (request.Kind == LicenseKeyKind.Paid)
+        if (request.Kind == LicenseKind.Login)
         {
-            var licenseTerms = _clientSettingsRepository.FindLicenseTerms(request.Code, request.Label);
+            var licenseTerms = _clientSettingsRepository.Validate(request.Code, request.Label);
 
             if (licenseTerms == null)
             {
@@ -46,11 +46,11 @@ internal class LicenseSettingsUpdater
 
         using var updater = await _appSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
         var clientSettings = updater.GetClientSettings();
-        // Only the License entry of the global settings is replaced. The other client settings are
+        // Only the Licensing entry of the global settings is replaced. The other client settings are
         // copied unchanged through the with expression.
         updater.SetClientSettings(clientSettings with
         {
-            Global = new DynamicSettings(clientSettings.Global).Update("License", clientSettingsLicensing).Serialize(),
+            Global = new DynamicSettings(clientSettings.Global).Update("Licensing", clientSettingsLicensing).Serialize(),
         });
         // Nothing is saved until CommitAsync runs, so a cancellation or exception before it leaves
         // the stored settings unchanged.

@@ -23,7 +23,7 @@ class LicenseService(GlobalAppSettings globalAppSettings, IClientSettingsReposit
             return LicenseResult.Empty;
 
         // Code and Label arrive trimmed from LicenseKey.
-        var licenseTerms = clientSettingsRepository.GetLicensingInfofileData(licenseKey.Code, licenseKey.Label);
+        var licenseTerms = clientSettingsRepository.Validate(licenseKey.Code, licenseKey.Label);
         if (licenseTerms is null)
             return null;
         return new LicenseResult(licenseKey, licenseTerms);

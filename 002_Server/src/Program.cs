@@ -1,10 +1,14 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
+using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Authentication;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.CyveTor.Server.Data;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Server.ServerTagging;
+using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Server.Ui;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.AppSettings;
@@ -12,6 +16,8 @@ using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Teams;
+using Oblatix.CyveTor.Shared.Timelines;
+using Oblatix.CyveTor.Shared.Timelines.Locking;
 using Oblatix.CyveTor.Shared.Ui;
 using Oblatix.CyveTor.Shared.Users;
 
@@ -34,6 +40,14 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().SingleInstance();
     container.RegisterType<RequestTypeCache>().SingleInstance();
     container.RegisterType<Mediator>().As<IMediator>().InstancePerLifetimeScope();
+    container.RegisterModule<ServicesModule>();
+    container.RegisterModule<ServiceRegistrationModule>();
+    container.RegisterModule<MyTimelinesModule>();
+    container.RegisterType<TimelineService>().AsSelf().As<ITimelineService>().SingleInstance();
+    container.RegisterType<ServerTagTimelineService>().SingleInstance();
+    container.RegisterType<TagImportService>().SingleInstance();
+    container.RegisterType<TimelineLockService>().SingleInstance();
+    container.RegisterType<ErrorHelper>().SingleInstance();
     container.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>)).InstancePerLifetimeScope();
 });
 
@@ -45,6 +59,7 @@ builder.Services.AddAuthorization();
 
 var app = builder.Build();
 ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("CyveTor");
+CipherKeys.Load(app.Services.GetRequiredService<JsonFileStore>());
 await app.Services.GetRequiredService<AdministratorSetup>().EnsureAdministratorAsync(CancellationToken.None);
 
 app.UseRouting();

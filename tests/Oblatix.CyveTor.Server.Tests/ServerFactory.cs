@@ -3,6 +3,8 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Oblatix.CyveTor.Server.Users;
+using Oblatix.CyveTor.Shared.Users;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -36,6 +38,15 @@ public class ServerFactory : WebApplicationFactory<Program>
     public HttpClient CreateAdminClient() => CreateClient(Admin, Password);
 
     public T Resolve<T>() where T : notnull => (T)Services.GetService(typeof(T))!;
+
+    /// <summary>
+    /// A CyveTor user in no server role.
+    /// </summary>
+    public Task<ServerUser> CreateUserAsync(string username, string password)
+    {
+        return Resolve<IUserDatabase>().SaveAsync(ServerUser.CreateNew("CyveTor", username.ToLowerInvariant(), username, username,
+            Resolve<PasswordHasher>().HashPassword(password)), CancellationToken.None);
+    }
 
     public void WriteDataFile(string name, string json) => File.WriteAllText(Path.Combine(DataDirectory, name + ".json"), json);
 

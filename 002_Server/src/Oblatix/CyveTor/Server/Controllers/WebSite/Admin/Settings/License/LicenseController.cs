@@ -93,7 +93,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.License
 
             // Name and key are trimmed before lookup, so pasted surrounding whitespace does not
             // matter; null inputs stay null.
-            var checkResult = _licenseDataProvider.GetLicenseUsageData(licenseName?.Trim(), licenseKey?.Trim());
+            var checkResult = _licenseDataProvider.Validate(licenseName?.Trim(), licenseKey?.Trim());
             if (checkResult is null)
                 return LicenseCheckResult.InvalidLicenseKey;
 
