@@ -1,0 +1,14 @@
+namespace Oblatix.CyveTor.Shared.Helpers;
+
+public static class StringExtensions
+{
+    public static string ToCamelCase(this string value)
+    {
+        return string.IsNullOrEmpty(value) ? value : char.ToLowerInvariant(value[0]) + value[1..];
+    }
+
+    public static string ToPascalCase(this string value)
+    {
+        return string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value[1..];
+    }
+}
