@@ -3,12 +3,16 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Authentication;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.General;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
+using Oblatix.CyveTor.Server.ProductivityAndCategories;
 using Oblatix.CyveTor.Server.Data;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Server.Timelines;
+using Oblatix.CyveTor.Server.TranslationServices;
+using Oblatix.CyveTor.Server.UiHandlers;
 using Oblatix.CyveTor.Server.Ui;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.AppSettings;
@@ -18,6 +22,7 @@ using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
+using Oblatix.CyveTor.Shared.TranslationServices;
 using Oblatix.CyveTor.Shared.Ui;
 using Oblatix.CyveTor.Shared.Users;
 
@@ -43,6 +48,11 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule<ServicesModule>();
     container.RegisterModule<ServiceRegistrationModule>();
     container.RegisterModule<MyTimelinesModule>();
+    container.RegisterProductivityAndCategories();
+    container.RegisterUiHandlers();
+    container.Register(_ => new TranslationService(Path.Combine(builder.Environment.ContentRootPath, "Translations")))
+        .AsSelf().As<ITranslation>().SingleInstance();
+    container.RegisterType<LanguagesEnumerator>().SingleInstance();
     container.RegisterType<TimelineService>().AsSelf().As<ITimelineService>().SingleInstance();
     container.RegisterType<ServerTagTimelineService>().SingleInstance();
     container.RegisterType<TagImportService>().SingleInstance();

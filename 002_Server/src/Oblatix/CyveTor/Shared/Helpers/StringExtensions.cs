@@ -11,4 +11,14 @@ public static class StringExtensions
     {
         return string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value[1..];
     }
+
+    /// <summary>
+    /// The text before the first separator and the text after it; without a separator, the
+    /// whole text and null.
+    /// </summary>
+    public static (string, string?) SplitFirst(this string value, string separator)
+    {
+        var index = value.IndexOf(separator, StringComparison.Ordinal);
+        return index < 0 ? (value, null) : (value[..index], value[(index + separator.Length)..]);
+    }
 }

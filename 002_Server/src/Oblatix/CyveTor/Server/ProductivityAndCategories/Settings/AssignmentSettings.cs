@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.Assignments;
 using Oblatix.CyveTor.Server.Categories;
 using Oblatix.CyveTor.Server.CyveTorApi;
-using Oblatix.CyveTor.Shared.Assignments;
 using Oblatix.CyveTor.Shared.TranslationServices;
 
 namespace Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
@@ -30,7 +29,7 @@ public static class SettingsFormatter
     /// When includeIgnores is false, an "Ignore" productivity and the Ignore category id both come
     /// back as null. The key is kept but those values are dropped.
     /// </summary>
-    public static Assignment ParseAssignment(AssignmentSettings settings, bool includeIgnores)
+    public static Assignment ParseAssignment(this AssignmentSettings settings, bool includeIgnores)
     {
         var key = new AssignmentKey(
             ParseAssignee(settings.AssigneeType, settings.AssigneeId),
@@ -141,12 +140,12 @@ public static class SettingsFormatter
     /// Default categories keep only a translation key, so the name follows the current language on
     /// every read.
     /// </summary>
-    public static Category ParseDefaultCategory(DefaultCategorySettings category, ITranslation translation)
+    public static Category ParseDefaultCategory(this DefaultCategorySettings category, ITranslation translation)
     {
         return new Category(category.Id, translation.Translate(category.TranslationKey), category.Color, IsDefault: true);
     }
 
-    public static Category ParseCustomCategory(CustomCategorySettings category)
+    public static Category ParseCustomCategory(this CustomCategorySettings category)
     {
         return new Category(category.Id, category.Name, category.Color, IsDefault: false);
     }

@@ -65,7 +65,7 @@ public static class ProductivityAndCategoriesAppSettingsExtensions
     {
         // Ignores and browser applications are left out, so assignments made only to browsers
         // never count as defined productivity.
-        return snapshot.GetProductivityAndCategoryAssignments(false, false).Any(a => a.Value.ProductivityType is ProductivityType.Productive or ProductivityType.Distracting);
+        return snapshot.GetProductivityAndCategoryAssignments(false, false).Any(a => a.Value.ProductivityType is ProductivityType.Productive or ProductivityType.Unproductive);
     }
 
     public static bool IsCategoriesDefined(this IGlobalAppSettingsSnapshot snapshot)
@@ -83,7 +83,7 @@ public static class ProductivityAndCategoriesAppSettingsExtensions
         // browser are always kept.
         return snapshot.GetArray<AssignmentSettings>(SettingKey.ProductivityAndCategoryAssignments)
                        .Select(a => a.ParseAssignment(includeIgnores))
-                       .Where(a => includeBrowsers || a.Key.Group.GroupType != GroupType.Application || !(Browsers.IsBrowser(a.Key.Group.GroupKey)))
+                       .Where(a => includeBrowsers || a.Key.Group.GroupType != AssignmentGroupType.Application || !(Browsers.IsBrowser(a.Key.Group.GroupKey)))
                        .ToArray();
     }
 

@@ -57,7 +57,7 @@ public class AssignProductivityToGroupRequestHandler : IRequestHandler<AssignPro
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditProductivity);
 
         var requestAssignmentGroup = new AssignmentGroup(
-            request.GroupType.ToAssignmentGroupType(),
+            ((Shared.Reporting.ReportGroupType)request.GroupType).ToAssignmentGroupType(),
             request.GroupKey);
 
         var updateByKey = request.Assignments

@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Mediator;
-using Oblatix.CyveTor.Shared.Model;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Ui;
 
@@ -51,7 +50,7 @@ public class AssignProductivityToGroupsRequestHandler : IRequestHandler<AssignPr
         var updates = request.Groups
             .Select(
                 a => new AssignmentUpdate(
-                    new AssignmentKey(null, new AssignmentGroup(a.GroupType.ToAssignmentGroupType(), a.GroupKey)),
+                    new AssignmentKey(null, new AssignmentGroup(((Shared.Reporting.ReportGroupType)a.GroupType).ToAssignmentGroupType(), a.GroupKey)),
                     requestProductivityType,
                     request.CategoryId));
 

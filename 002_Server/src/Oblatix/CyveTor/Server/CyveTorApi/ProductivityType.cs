@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.CyveTorApi;
+
+public enum ProductivityType
+{
+    Productive,
+    Unproductive,
+    Ignore
+}
