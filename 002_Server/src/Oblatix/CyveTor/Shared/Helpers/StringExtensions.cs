@@ -21,4 +21,14 @@ public static class StringExtensions
         var index = value.IndexOf(separator, StringComparison.Ordinal);
         return index < 0 ? (value, null) : (value[..index], value[(index + separator.Length)..]);
     }
+
+    public static string[] SplitIntoLines(this string value, StringSplitOptions options)
+    {
+        return value.Split(["\r\n", "\n", "\r"], options);
+    }
+
+    public static bool EqualsIgnoringCase(this string value, string other)
+    {
+        return string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+    }
 }

@@ -111,8 +111,8 @@ public class SetupController : Controller
                 // saved in the deployment settings, which may be null.
                 if (!updateClientPassword)
                 {
-                    var deploymentContent = settings.GetDeploymentFile();
-                    DeploymentFileHelper.ProcessDeploymentFile(deploymentContent, false);
+                    var deploymentContent = settings.GetDeploymentContent();
+                    DeploymentFileHelper.ProcessDeploymentContent(deploymentContent, false);
 
                     var password = deploymentContent?.Server?.Password;
                     clientPassword = password;

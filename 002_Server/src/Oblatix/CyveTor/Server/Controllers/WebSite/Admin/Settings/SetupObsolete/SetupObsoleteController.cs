@@ -247,7 +247,7 @@ public class SetupObsoleteController : Controller
 		{
 			if (newDeploymentFile.Server != null)
 			{
-				newDeploymentFile.Server.Password = string.IsNullOrEmpty(newDeploymentFile.Server.Username) ? null : original?.Server.Password;
+				newDeploymentFile.Server.Password = string.IsNullOrEmpty(newDeploymentFile.Server.Username) ? null : original?.Server?.Password;
 			}
 		}
 
