@@ -65,7 +65,7 @@ namespace Oblatix.CyveTor.Server.Users
             using (Profiler.Task("UserService.SetPrimaryTeamAsync"))
             {
                 var existing = (await _userDatabase.GetAsync(UserDatabaseQuery.All
-                                                                               .WithUserId(userId), cancellationToken)
+                                                                               .WithUserIds(userId), cancellationToken)
                                                   .ConfigureAwait(false)).SingleOrDefault();
                 if (existing == null)
                     return null;

@@ -14,7 +14,7 @@ public partial class UserService : IUserService
         // Users are looked up one after another, so a slow directory lookup delays every later
         // user.
         foreach (var user in users)
-            await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+            await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
     }
 }
 

@@ -10,11 +10,8 @@ using Microsoft.Extensions.Logging;
 using Oblatix.CyveTor.Server.Plugins;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Server.Authentication;
-using Oblatix.CyveTor.Server.Users.PasswordHashes;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Authentication;
-using Oblatix.CyveTor.Shared.UsageData;
 using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.Users
@@ -37,7 +34,7 @@ namespace Oblatix.CyveTor.Server.Users
                     throw new UserNotFoundException();
                 }
 
-                user = user.Update(email, user.Name, email);
+                user = user.Update(email, user.Name, email.ToLower());
                 if (user.Password != null)
                 {
                     user = user.ResetPasswordHard(user.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate()));

@@ -1,20 +1,13 @@
 using System.Security.Claims;
 using System.Threading;
 using Oblatix.CyveTor.Server.Authentication;
-using Oblatix.CyveTor.Server.Controllers.Api.Users;
-using Oblatix.CyveTor.Server.Settings;
-using Oblatix.CyveTor.Server.Settings.UpdatableSettings;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Data.Users.Entities;
-using Oblatix.CyveTor.Shared.Dto.Users;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Logging;
-using Oblatix.CyveTor.Shared.Models.Validation;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
-using Oblatix.CyveTor.Utils;
 
 // ReSharper disable once CheckNamespace
 namespace Oblatix.CyveTor.Server.Users;
@@ -38,7 +31,7 @@ public partial class UserService : IUserService
                         user.Delete(),
                         cancellationToken)
                     .ConfigureAwait(false);
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                await DeleteAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
             }
         }
     }
@@ -48,7 +41,7 @@ public partial class UserService : IUserService
         CancellationToken cancellationToken)
     {
         var timelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
-            .Where(x => x.UserId == userId);
+            .Where(x => x.OwnerId == userId);
         foreach (var timeline in timelines)
         {
             await _timelineService.DeleteTimelineAsync(

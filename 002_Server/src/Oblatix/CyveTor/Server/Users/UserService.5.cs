@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Autofac;
 using Autofac.Features.Indexed;
 using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Server.AppSettings.DynamicSettings;
 using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Profiling;
@@ -22,7 +21,7 @@ public partial class UserService : IUserService
         var list = new List<ServerUser>();
         foreach (var userSource in userSources)
         {
-            list.Add((await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false)).User);
+            list.Add((await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false)).ServerUser);
         }
 
         return list.ToArray();
@@ -106,6 +105,6 @@ public partial class UserService : IUserService
             new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId,
                 isUserCountBelowLicenseLimitAsync));
         // Throws if two users share a UserId.
-        return users.ToDictionary(a => a.UserId, a => usersOperationBuilder.Get(a));
+        return users.ToDictionary(a => a.UserId, a => usersOperationBuilder.GetAllowedOperations(a));
     }
 }

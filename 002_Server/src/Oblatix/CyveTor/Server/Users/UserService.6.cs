@@ -28,13 +28,13 @@ public partial class UserService : IUserService
 
 	public async Task<bool> CanCreateUser(CancellationToken cancellationToken = default)
 	{
-		var licenseData = _licenseReader.GetLicenseData();
+		var licenseData = _licenseReader.GetLicense();
 		var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with
 		{
 			IncludeArchived = false
 		}, cancellationToken).ConfigureAwait(false);
 
-		return users.Length < (licenseData?.General.NumberOfUsers ?? 1);
+		return users.Length < (licenseData?.TrialUsageData.SeatCount ?? 1);
 	}
 
 	public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken = default)
@@ -65,7 +65,7 @@ public partial class UserService : IUserService
 			}, cancellationToken).ConfigureAwait(false);
 			foreach (var serverUser in serverUsers.Where(a => a.Deleted))
 			{
-				await RemoveAllUserReferencesAsync(serverUser, cancellationToken).ConfigureAwait(false);
+				await DeleteAllUserReferencesAsync(serverUser, cancellationToken).ConfigureAwait(false);
 			}
 		}
 	}

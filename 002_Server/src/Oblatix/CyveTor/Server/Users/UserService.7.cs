@@ -3,37 +3,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
-using Oblatix.CyveTor.Server.Attributes;
-using Oblatix.CyveTor.Server.Configuration;
-using Oblatix.CyveTor.Server.Database;
-using Oblatix.CyveTor.Server.Email.Static;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Cached;
-using Oblatix.CyveTor.Shared.Client.Local.Login;
-using Oblatix.CyveTor.Shared.Client.LocalConnections;
-using Oblatix.CyveTor.Shared.Client.Online.KnownServers.Api;
-using Oblatix.CyveTor.Shared.Client.Online.UserSettings;
-using Oblatix.CyveTor.Shared.Contracts;
-using Oblatix.CyveTor.Shared.Database.DapperExtensions;
-using Oblatix.CyveTor.Shared.Database.QueryBuilder;
-using Oblatix.CyveTor.Shared.Database.Sql.ClientGlobal;
-using Oblatix.CyveTor.Shared.Database.TeamUsers.Queries;
-using Oblatix.CyveTor.Shared.Database.UserTeams.Queries;
-using Oblatix.CyveTor.Shared.Database.Users.Queries;
-using Oblatix.CyveTor.Shared.Database.UsersTeams.Queries;
-using Oblatix.CyveTor.Shared.Exceptions;
-using Oblatix.CyveTor.Shared.Extensions;
-using Oblatix.CyveTor.Shared.Platform;
-using Oblatix.CyveTor.Shared.Priorities;
 using Oblatix.CyveTor.Shared.Profiling;
-using Oblatix.CyveTor.Shared.ServiceSettings;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
-using Oblatix.CyveTor.Shared.Users.Domain;
-using Oblatix.CyveTor.Shared.Users.Queries;
-using Oblatix.CyveTor.Shared.Users.Workweeks;
 
 namespace Oblatix.CyveTor.Server.Users
 {

@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.AppSettings;
-using Oblatix.CyveTor.Server.DataSources.Database.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.Screenshots;
@@ -9,7 +8,6 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
-using Oblatix.CyveTor.Shared.Validation;
 using System;
 using System.Linq;
 using System.Threading;
@@ -31,7 +29,7 @@ public partial class UserService : IUserService
             // their id; team, work-time, screenshot and settings cleanup run after the scope ends.
             using (_userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopesFactory.Create(user.UserId))))
             {
-                await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+                await RemoveUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
                 await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
                 await _leaveService.DeleteAllForUserAsync(user.UserId, cancellationToken);
                 await _notificationService.DeleteAllForUser(user.UserId, cancellationToken);
@@ -64,7 +62,7 @@ public partial class UserService : IUserService
                     await _teamDatabase.SaveAsync(team.RemoveMember(user.UserId), cancellationToken).ConfigureAwait(false);
                 }
             }
-            await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+            await RemoveUserWorkTimesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
             await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 
             // Clears every root key in the user's own settings scope and commits them together.

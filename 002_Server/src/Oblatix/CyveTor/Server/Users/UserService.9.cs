@@ -32,8 +32,9 @@ public partial class UserService : IUserService
                                             ? _windowsUserFinder.Find(group)
                                             : null;
 
+                var windowsDisplayName = windowsUser is null ? null : (await windowsUser.GetUserDetailsAsync(TimeSpan.FromSeconds(30), cancellationToken)).Name;
                 var activeUser = windowsUser is not null
-                                         ? serverUsers.SingleOrDefault(su => su.DisplayName == windowsUser.DisplayName) ?? serverUsers[0]
+                                         ? serverUsers.SingleOrDefault(su => su.DisplayName == windowsDisplayName) ?? serverUsers[0]
                                          : serverUsers[0];
 
                 var index = 0;

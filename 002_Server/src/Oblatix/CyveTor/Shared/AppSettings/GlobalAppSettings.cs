@@ -174,6 +174,8 @@ public class GlobalAppSettings
             cancellationToken.ThrowIfCancellationRequested();
             owner._store.Update<Dictionary<string, JsonObject>, bool>(StoreName, trees =>
             {
+                if (tree.Count == 0)
+                    return trees.Remove(scopeKey);
                 trees[scopeKey] = tree.DeepClone().AsObject();
                 return true;
             });
@@ -187,16 +189,5 @@ public class GlobalAppSettings
             _disposed = true;
             owner._updateLock.Release();
         }
-    }
-}
-
-public static class GlobalAppSettingsSnapshotExtensions
-{
-    /// <summary>
-    /// The sign-in type of the server, setting authentication.type; CyveTor unless set.
-    /// </summary>
-    public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot)
-    {
-        return snapshot.Get<string>("authentication.type") ?? "CyveTor";
     }
 }

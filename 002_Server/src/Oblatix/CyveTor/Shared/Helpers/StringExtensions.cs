@@ -32,3 +32,12 @@ public static class StringExtensions
         return string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
     }
 }
+
+public static class CollectionExtensions
+{
+    public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+    {
+        foreach (var item in items)
+            collection.Remove(item);
+    }
+}

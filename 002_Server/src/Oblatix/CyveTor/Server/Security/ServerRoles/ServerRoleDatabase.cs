@@ -40,4 +40,15 @@ public class ServerRoleDatabase(JsonFileStore store)
         });
         return Task.CompletedTask;
     }
+
+    public Task RemoveUserFromAllServerRolesAsync(int userId, CancellationToken cancellationToken)
+    {
+        store.Update<List<ServerRole>, int>(StoreName, roles =>
+        {
+            for (var i = 0; i < roles.Count; i++)
+                roles[i] = roles[i] with { UserIds = roles[i].UserIds.Where(a => a != userId).ToArray() };
+            return roles.Count;
+        });
+        return Task.CompletedTask;
+    }
 }
