@@ -54,7 +54,7 @@ public class LegacyTimelineTests
     public void TextData_WrittenForAnActivity_ReadsBack()
     {
         var other = new ExpandoObject();
-        ((IDictionary<string, object>)other)["project"] = "Apollo";
+        ((IDictionary<string, object?>)other)["project"] = "Apollo";
 
         var textData = LegacyEntityTextDataHelper.GetTextDataFromActivity("CyveTor/Tags", "Activity", 42, "notes", other);
 
