@@ -15,7 +15,7 @@ public record CipherKeys(byte[] Key, byte[] Iv)
 
     public static void Load(JsonFileStore store)
     {
-        var keys = store.Update<CipherKeys, CipherKeys>("cipher", stored => stored);
+        var keys = store.Read<CipherKeys>("cipher");
         if (keys.Key.Length == 0)
         {
             using var tripleDes = TripleDES.Create();
