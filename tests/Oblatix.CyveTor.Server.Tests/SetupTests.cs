@@ -89,6 +89,9 @@ public class SetupTests : IClassFixture<ServerFactory>
             ("licenseType", "trial"), ("loadTagsFromServerOption", "approved"), ("logOnAs", "custom"), ("clientUsername", @"DOM\bob"),
             ("clientPassword", "client-1"), ("password", "db-1")
         ];
+        await _admin.PostAsync("/ui-api/setup-obsolete", Form(("licenseType", "trial")));
+        var serverAdded = await _admin.PostAsync("/ui-api/setup-obsolete", Form(("serverUrl", "https://s"), ("loadTagsFromServerOption", "skip"), ("logOnAs", "custom"), ("clientUsername", @"DOM\bob")));
+        Assert.Equal(HttpStatusCode.OK, serverAdded.StatusCode);
         await _admin.PostAsync("/ui-api/setup-obsolete", Form([.. fields, ("updateClientPassword", "true"), ("updatePassword", "true")]));
 
         var response = await _admin.PostAsync("/ui-api/setup-obsolete", Form([.. fields.Where(a => a.Item1 is not ("clientPassword" or "password")), ("clientPassword", "client-2"), ("password", "db-2")]));
@@ -118,7 +121,7 @@ public class SetupTests : IClassFixture<ServerFactory>
 
         var responses = await Task.WhenAll(client.GetAsync("/ui-api/setup"), client.GetAsync("/ui-api/setup/checkUser?clientUsername=x"),
             client.PostAsync("/ui-api/setup", Form(("serverUrl", "https://s"))), client.GetAsync("/ui-api/setup-obsolete"),
-            client.PostAsync("/ui-api/setup-obsolete", Form(("serverUrl", "https://s"))));
+            client.PostAsync("/ui-api/setup-obsolete", Form(("serverUrl", "https://s"))), client.GetAsync("/ui-api/setup-obsolete/checkUser?clientUsername=x"));
 
         Assert.All(responses, a => Assert.Equal(HttpStatusCode.Forbidden, a.StatusCode));
     }

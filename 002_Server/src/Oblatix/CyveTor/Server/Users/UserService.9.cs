@@ -34,7 +34,7 @@ public partial class UserService : IUserService
 
                 var windowsDisplayName = windowsUser is null ? null : (await windowsUser.GetUserDetailsAsync(TimeSpan.FromSeconds(30), cancellationToken)).Name;
                 var activeUser = windowsUser is not null
-                                         ? serverUsers.SingleOrDefault(su => su.DisplayName == windowsDisplayName) ?? serverUsers[0]
+                                         ? serverUsers.FirstOrDefault(su => su.DisplayName == windowsDisplayName) ?? serverUsers[0]
                                          : serverUsers[0];
 
                 var index = 0;

@@ -52,13 +52,14 @@ namespace Oblatix.CyveTor.Server.Users
             if (_getDisplayNameBySidAsync != null)
             {
                 using (var timeoutTokenSource = new CancellationTokenSource())
+                using (var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutTokenSource.Token))
                 {
                     // The timer starts here, and the linked token fires on whichever comes first,
                     // the timeout or the caller's cancellation.
                     timeoutTokenSource.CancelAfter(timeout);
                     displayName = await _getDisplayNameBySidAsync(
                         UserKey,
-                        CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutTokenSource.Token).Token);
+                        linkedTokenSource.Token);
                 }
             }
 

@@ -80,7 +80,7 @@ namespace Oblatix.CyveTor.Server.Users
             {
                 // Each lookup opens its own context and disposes it afterwards.
                 using var context = new PrincipalContext(type);
-                var user = UserPrincipal.FindByIdentity(context, identifier);
+                using var user = UserPrincipal.FindByIdentity(context, identifier);
                 if (user != null)
                 {
                     // May be null when the account has no display name, which moves on to the next

@@ -47,6 +47,7 @@ public class SetupObsoleteController : Controller
 	[HttpGet("checkUser")]
 	public bool CheckUser(string clientUsername, string clientPassword, bool updateClientPassword)
 	{
+		_authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
 		try
 		{
 			if (string.IsNullOrEmpty(clientUsername))
