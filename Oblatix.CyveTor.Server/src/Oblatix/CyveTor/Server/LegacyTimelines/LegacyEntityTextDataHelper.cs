@@ -58,10 +58,10 @@ namespace Oblatix.CyveTor.Server.LegacyTimelines
         public static string? GetTextDataFromActivity(
             string schemaName,
             string entityTypeName,
-            int? relactedActivityId,
+            int? relatedActivityId,
             string activityNotes,
             ExpandoObject? other)
-            => GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+            => GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
 
         public static string? GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject? other)
             => GetTextData(schemaName, entityTypeName, default, default, other);
@@ -77,14 +77,14 @@ namespace Oblatix.CyveTor.Server.LegacyTimelines
         private static string? GetTextData(
             string schemaName,
             string entityTypeName,
-            int? relactedActivityId,
+            int? relatedActivityId,
             string? activityNotes,
             ExpandoObject? other)
         {
             // If there are no extra properties, no related id and no notes, the result is null
             // rather than an empty root element.
             if ((other is null || !other.Any()) &&
-                relactedActivityId is null &&
+                relatedActivityId is null &&
                 activityNotes is null)
             {
                 return null;
@@ -99,12 +99,12 @@ namespace Oblatix.CyveTor.Server.LegacyTimelines
 
             var props = (other as IEnumerable<KeyValuePair<string, object?>>
                          ?? Enumerable.Empty<KeyValuePair<string, object>>());
-            if (relactedActivityId is not null)
+            if (relatedActivityId is not null)
             {
                 // The related id and the notes are appended after the extra properties. A key that
                 // duplicates one of them becomes a second element with the same name.
                 props = props.Append(new KeyValuePair<string, object?>(nameof(Activity.RelatedActivityId),
-                    relactedActivityId));
+                    relatedActivityId));
             }
 
             if (activityNotes is not null)

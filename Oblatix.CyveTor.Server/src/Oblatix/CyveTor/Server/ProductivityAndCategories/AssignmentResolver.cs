@@ -3,23 +3,23 @@ using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.ProductivityAndCategories;
 
-using AssignmentByGroupType = IReadOnlyDictionary<AssignmentGroup, AssignmentValue>;
+using AssignmentByGroup = IReadOnlyDictionary<AssignmentGroup, AssignmentValue>;
 
 /// <summary>
 /// Combines company-wide, primary-team and user rules per group, with later layers overriding
 /// earlier ones.
 /// </summary>
 public static class AssignmentResolver {
-    public static IReadOnlyDictionary<int, AssignmentByGroupType> GetEffectiveAssignmentsByUserId(IEnumerable<ServerUser> users, IEnumerable<Assignment> assignments) {
-        AssignmentsByAssignee assignementsByAssignee = GetAssignementsByAssignee(assignments);
+    public static IReadOnlyDictionary<int, AssignmentByGroup> GetEffectiveAssignmentsByUserId(IEnumerable<ServerUser> users, IEnumerable<Assignment> assignments) {
+        AssignmentsByAssignee assignmentsByAssignee = GetAssignmentsByAssignee(assignments);
         // ToDictionary throws on a duplicate UserId. Users without a primary team get only the
         // everyone and user layers.
         return users.ToDictionary(
             a => a.UserId,
             a => GetEffectiveAssignments(
-                assignementsByAssignee.EveryoneAssignments,
-                a.PrimaryTeamId is null ? null : assignementsByAssignee.AssigneeAssignments.GetValueOrDefault(new Assignee(AssigneeType.Team, a.PrimaryTeamId.Value)),
-                assignementsByAssignee.AssigneeAssignments.GetValueOrDefault(new Assignee(AssigneeType.User, a.UserId))
+                assignmentsByAssignee.EveryoneAssignments,
+                a.PrimaryTeamId is null ? null : assignmentsByAssignee.AssigneeAssignments.GetValueOrDefault(new Assignee(AssigneeType.Team, a.PrimaryTeamId.Value)),
+                assignmentsByAssignee.AssigneeAssignments.GetValueOrDefault(new Assignee(AssigneeType.User, a.UserId))
             )
         );
     }
@@ -28,14 +28,14 @@ public static class AssignmentResolver {
     /// Order matters: team overrides everyone and user overrides team, field by field. Null layers
     /// are skipped, so the result may be empty but is never null.
     /// </summary>
-    public static AssignmentByGroupType GetEffectiveAssignments(AssignmentByGroupType everyoneAssignments, AssignmentByGroupType teamAssignments, AssignmentByGroupType userAssignments) {
+    public static AssignmentByGroup GetEffectiveAssignments(AssignmentByGroup everyoneAssignments, AssignmentByGroup teamAssignments, AssignmentByGroup userAssignments) {
         Dictionary<AssignmentGroup, AssignmentValue> effectiveAssignments = new();
         UpdateEffectiveAssignments(everyoneAssignments);
         UpdateEffectiveAssignments(teamAssignments);
         UpdateEffectiveAssignments(userAssignments);
         return effectiveAssignments;
 
-        void UpdateEffectiveAssignments(AssignmentByGroupType assignments) {
+        void UpdateEffectiveAssignments(AssignmentByGroup assignments) {
             if (assignments is null) return;
             foreach (var (group, assignmentValue) in assignments) {
                 // Update keeps the existing field wherever the newer value's field is null.
@@ -49,7 +49,7 @@ public static class AssignmentResolver {
 
     record AssignmentsByAssignee(IReadOnlyDictionary<AssignmentGroup, AssignmentValue> EveryoneAssignments, IReadOnlyDictionary<Assignee, IReadOnlyDictionary<AssignmentGroup, AssignmentValue>> AssigneeAssignments);
 
-    static AssignmentsByAssignee GetAssignementsByAssignee(IEnumerable<Assignment> assignments) {
+    static AssignmentsByAssignee GetAssignmentsByAssignee(IEnumerable<Assignment> assignments) {
         Dictionary<AssignmentGroup, AssignmentValue>? everyoneAssignments = null;
         Dictionary<Assignee, Dictionary<AssignmentGroup, AssignmentValue>>? assigneeAssignments = null;
         // Empty values are dropped, so they create no entry for their group or assignee.
@@ -75,9 +75,9 @@ public static class AssignmentResolver {
         // The dictionaries are created only when needed, so with no rules both lookups come back
         // empty rather than null.
         IReadOnlyDictionary<AssignmentGroup, AssignmentValue> everyoneDictionary = everyoneAssignments is not null ? everyoneAssignments : ReadOnlyDictionary<AssignmentGroup, AssignmentValue>.Empty;
-        IReadOnlyDictionary<Assignee, IReadOnlyDictionary<AssignmentGroup, AssignmentValue>> updatesDictionary = assigneeAssignments is not null
+        IReadOnlyDictionary<Assignee, IReadOnlyDictionary<AssignmentGroup, AssignmentValue>> assigneeDictionary = assigneeAssignments is not null
             ? assigneeAssignments.ToDictionary(a => a.Key, a => (IReadOnlyDictionary<AssignmentGroup, AssignmentValue>)a.Value)
             : ReadOnlyDictionary<Assignee, IReadOnlyDictionary<AssignmentGroup, AssignmentValue>>.Empty;
-        return new(everyoneDictionary, updatesDictionary);
+        return new(everyoneDictionary, assigneeDictionary);
     }
 }

@@ -52,8 +52,8 @@ namespace Oblatix.CyveTor.Server.Ui
 
         private static async Task AuthenticateUiRequestAsync(HttpContext context, string requestName)
         {
-            var requestHandlerFactory = context.RequestServices.GetRequiredService<RequestTypeCache>();
-            var requestType = requestHandlerFactory.GetType(requestName);
+            var requestTypeCache = context.RequestServices.GetRequiredService<RequestTypeCache>();
+            var requestType = requestTypeCache.GetType(requestName);
             var requestAttribute = requestType?.GetCustomAttribute<UiRequestAttribute>();
             // Unknown names and open requests skip authentication; the controller answers NotFound
             // for unknown ones.

@@ -97,8 +97,8 @@ namespace Oblatix.CyveTor.Server.Users
                 return null;
             }
 
-            var archivedUser = user.Deactivate();
-            return await _userDatabase.SaveAsync(archivedUser, cancellationToken).ConfigureAwait(false);
+            var disabledUser = user.Deactivate();
+            return await _userDatabase.SaveAsync(disabledUser, cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -45,11 +45,11 @@ namespace Oblatix.CyveTor.Server.Users
                     return null;
 
                 var passwordHash = _passwordHasher.HashPassword(u.Password);
-                var tokenHash = u.Token.Encrypt();
-                var cookieSecretHash = u.CookieSecret.Encrypt();
+                var encryptedToken = u.Token.Encrypt();
+                var encryptedCookieSecret = u.CookieSecret.Encrypt();
                 // The plain password is hashed one-way, while the token and cookie secret are
                 // stored encrypted, which keeps them recoverable with Decrypt.
-                var result = existing.Unlock(passwordHash, tokenHash, cookieSecretHash);
+                var result = existing.Unlock(passwordHash, encryptedToken, encryptedCookieSecret);
                 result = await _userDatabase.SaveAsync(result, cancellationToken)
                                    .ConfigureAwait(false);
                 return result;

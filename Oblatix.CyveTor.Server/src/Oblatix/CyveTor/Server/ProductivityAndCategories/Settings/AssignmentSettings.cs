@@ -127,11 +127,11 @@ public static class SettingsFormatter
     /// </summary>
     private static Assignee? ParseAssignee(string? assigneeType, int? id)
     {
-        var assigneeType2 = ParseAssigneeType(assigneeType);
-        return assigneeType2 is null || id is null
+        var parsedAssigneeType = ParseAssigneeType(assigneeType);
+        return parsedAssigneeType is null || id is null
             ? null
             : new Assignee(
-                assigneeType2.Value,
+                parsedAssigneeType.Value,
                 id.Value
             );
     }
