@@ -100,38 +100,36 @@ namespace Oblatix.CyveTor.Server
 
 		public async System.Threading.Tasks.Task<string> CreateTimelineErrorMessageAsync(System.Exception ex, string timelineKey, System.Threading.CancellationToken cancellationToken)
 		{
-			System.Tuple<string, string, string, string> tuple = await this.CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-			System.Tuple<string, string, string, string> tuple2 = tuple;
-			if (tuple2 == null)
+			System.Tuple<string, string, string, string> timelineDetails = await this.GetTimelineDetailsAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+			if (timelineDetails == null)
 			{
 				return string.Format("Error on timeline {0}. {1}", timelineKey, ex);
 			}
-			return string.Format("Error on timeline {0}, {1}, {2}, {3}. {4}", new object[] { tuple2.Item1, tuple2.Item2, tuple2.Item3, tuple2.Item4, ex });
+			return string.Format("Error on timeline {0}, {1}, {2}, {3}. {4}", new object[] { timelineDetails.Item1, timelineDetails.Item2, timelineDetails.Item3, timelineDetails.Item4, ex });
 		}
 
-		private async System.Threading.Tasks.Task<System.Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, System.Threading.CancellationToken cancellationToken)
+		private async System.Threading.Tasks.Task<System.Tuple<string, string, string, string>> GetTimelineDetailsAsync(string timelineKey, System.Threading.CancellationToken cancellationToken)
 		{
-			System.Tuple<string, string, string, string> tuple;
+			System.Tuple<string, string, string, string> timelineDetails;
 			try
 			{
 				Oblatix.CyveTor.Shared.Timelines.Timeline timeline = await this._timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-				Oblatix.CyveTor.Shared.Timelines.Timeline timeline2 = timeline;
-				if (timeline2 == null)
+				if (timeline == null)
 				{
-					tuple = null;
+					timelineDetails = null;
 				}
 				else
 				{
-					Oblatix.CyveTor.Shared.Users.ServerUser serverUser = (await Oblatix.CyveTor.Shared.Users.IUserDatabaseExtensions.GetUsersAsync(this._userDatabase, cancellationToken, new int[] { timeline2.OwnerId }).ConfigureAwait(false)).SingleOrDefault<Oblatix.CyveTor.Shared.Users.ServerUser>();
-					tuple = System.Tuple.Create<string, string, string, string>(timelineKey, (serverUser == null) ? "" : serverUser.DisplayName, timeline2.GetDeviceDisplayName(null), timeline2.Schema.Type.Name);
+					Oblatix.CyveTor.Shared.Users.ServerUser serverUser = (await Oblatix.CyveTor.Shared.Users.IUserDatabaseExtensions.GetUsersAsync(this._userDatabase, cancellationToken, new int[] { timeline.OwnerId }).ConfigureAwait(false)).SingleOrDefault<Oblatix.CyveTor.Shared.Users.ServerUser>();
+					timelineDetails = System.Tuple.Create<string, string, string, string>(timelineKey, (serverUser == null) ? "" : serverUser.DisplayName, timeline.GetDeviceDisplayName(null), timeline.Schema.Type.Name);
 				}
 			}
 			catch (System.Exception ex)
 			{
 				Oblatix.CyveTor.Shared.Logging.ApplicationLog.WriteError(ex);
-				tuple = null;
+				timelineDetails = null;
 			}
-			return tuple;
+			return timelineDetails;
 		}
 	}
 }

@@ -42,7 +42,7 @@ public partial class UserService : IUserService
                 foreach (var serverUser in serverUsers.Where(su => su != activeUser))
                 {
                     var username = $"{serverUser.Username}_old{(index == 0 ? "" : index.ToString())}";
-                    index = ++index;
+                    index++;
 
                     await _userDatabase.SaveAsync(
                         serverUser.Update(username, serverUser.DisplayName, serverUser.UserKey),

@@ -88,8 +88,7 @@ public partial class UserService : IUserService
         using var _ = Profiler.Task("UserService.GetAsync");
 
         var query = UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey);
-        var user = (await _userDatabase.GetAsync(query, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-        return user;
+        return (await _userDatabase.GetAsync(query, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
     }
 
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>> > GetUsersOperationsAsync(int currentUserId,

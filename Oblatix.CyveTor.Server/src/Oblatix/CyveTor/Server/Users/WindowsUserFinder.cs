@@ -68,7 +68,7 @@ namespace Oblatix.CyveTor.Server.Users
                         // completes with null.
                         ApplicationLog.WriteError(ex);
                     }
-                    return (string) null;
+                    return null;
                 },
                 cancellationToken);
         }

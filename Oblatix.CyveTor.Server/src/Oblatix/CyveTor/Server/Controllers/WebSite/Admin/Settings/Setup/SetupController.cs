@@ -96,8 +96,7 @@ public class SetupController : Controller
 
                 var serverUser = serverUsers
                     .Where(a => a.LockSecret == null).SingleOrDefault();
-                var status = serverUser != null ? ClientValidStatus.Valid : ClientValidStatus.Forbidden;
-                return status;
+                return serverUser != null ? ClientValidStatus.Valid : ClientValidStatus.Forbidden;
             }
             else
             {
@@ -114,8 +113,7 @@ public class SetupController : Controller
                     var deploymentContent = settings.GetDeploymentContent();
                     DeploymentFileHelper.ProcessDeploymentContent(deploymentContent, false);
 
-                    var password = deploymentContent?.Server?.Password;
-                    clientPassword = password;
+                    clientPassword = deploymentContent?.Server?.Password;
                 }
 
 
@@ -189,7 +187,7 @@ public class SetupController : Controller
                     // and fails the request.
                     var serverUser = serverUsers
                         .Where(a => a.LockSecret == null).SingleOrDefault();
-                    server.AccessToken = serverUser?.Token ?? null;
+                    server.AccessToken = serverUser?.Token;
                 }
             }
             else

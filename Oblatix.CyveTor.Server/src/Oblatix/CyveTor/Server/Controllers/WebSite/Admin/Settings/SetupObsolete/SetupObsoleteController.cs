@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Mvc;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.UserSettings.Dto.Common;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
-using TimeSpan = System.TimeSpan;
 using Oblatix.CyveTor.Shared.UserSettings.Dto;
 using System.DirectoryServices.AccountManagement;
 using Oblatix.CyveTor.Shared.Logging;
@@ -159,7 +158,7 @@ public class SetupObsoleteController : Controller
 		deploymentFile.Screenshots.EnableScreenshots = enableScreenshots;
 		deploymentFile.Tracking.TrackPrivateBrowsing = trackPrivateBrowsing;
 		deploymentFile.PrivacyAndNotifications.ComingFromAwayNotification = !hideIcon && showAwayView;
-		ParseJsonTackingSchedule(deploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
+		ParseJsonTrackingSchedule(deploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 		ParseJsonTrackingLists(deploymentFile, applicationTracking, applicationsList, webSiteTracking, webSitesList);
 		settings.Upgrade = new CyveTorSettingsUpgrade() { Check = checkForNewVersion };
 
@@ -285,7 +284,7 @@ public class SetupObsoleteController : Controller
 			.ToArray();
 	}
 
-	private void ParseJsonTackingSchedule(JsonDeploymentFile deploymentFile, bool enabled, string[] weekdays, string from, string to)
+	private void ParseJsonTrackingSchedule(JsonDeploymentFile deploymentFile, bool enabled, string[] weekdays, string from, string to)
 	{
 		if (!enabled || weekdays == null)
 		{
