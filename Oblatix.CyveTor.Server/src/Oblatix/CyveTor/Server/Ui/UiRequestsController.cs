@@ -73,10 +73,10 @@ namespace Oblatix.CyveTor.Server.Ui
 
             // Only a result implementing exactly one IAsyncEnumerable<T> is streamed; none or
             // several fall through to the normal results.
-            var streamableInterface = result.GetType()
+            var streamableInterfaces = result.GetType()
                 .EnumerateInterfaceTypes(typeof(IAsyncEnumerable<>))
                 .ToArray();
-            if (streamableInterface.Length == 1)
+            if (streamableInterfaces.Length == 1)
             {
                 Response.ContentType = "application/x-ndjson";
                 // T is known only at runtime, so the generic method is closed over it by
@@ -85,7 +85,7 @@ namespace Oblatix.CyveTor.Server.Ui
                              .GetMethod(nameof(AsyncEnumerableUiRequestExtensions.WriteToNdJsonStreamAsync))
                     ?? throw new InvalidOperationException("StreamEnumerableAsync method not found");
                 await (Task) method
-                    .MakeGenericMethod(streamableInterface.First().GetGenericArguments().Single())
+                    .MakeGenericMethod(streamableInterfaces.First().GetGenericArguments().Single())
                     .Invoke(null, new object[] {result, Response.Body, cancellationToken});
                 // The body has already been written, so nothing more is added.
                 return Empty;

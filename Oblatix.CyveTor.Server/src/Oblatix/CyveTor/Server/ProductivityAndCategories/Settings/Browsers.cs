@@ -28,10 +28,10 @@ public static class Browsers
         return BrowserProcesses.Contains(GetProcess(applicationKey));
     }
 
-    private static string GetProcess(string a)
+    private static string GetProcess(string applicationKey)
     {
         // Only Item1 of the split on ";" is compared, so anything after the separator does not
         // affect the match.
-        return a.SplitFirst(";").Item1;
+        return applicationKey.SplitFirst(";").Item1;
     }
 }

@@ -33,17 +33,17 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.General
                 .ToArray();
         }
 
-        private System.Globalization.CultureInfo GetCultureInfo(string a)
+        private System.Globalization.CultureInfo GetCultureInfo(string cultureName)
         {
             try
             {
-                return System.Globalization.CultureInfo.GetCultureInfo(a);
+                return System.Globalization.CultureInfo.GetCultureInfo(cultureName);
             }
             catch (Exception e)
             {
                 // An unrecognized code is logged and skipped rather than thrown, so one bad
                 // translation entry cannot break the whole list.
-                _logger.LogError(e, "Culture for file '" + a + "' not found.");
+                _logger.LogError(e, "Culture for file '" + cultureName + "' not found.");
                 return null;
             }
         }
